@@ -64,7 +64,7 @@ namespace ValsaRio.Persistence.Services
                     .GetSortExpression<TModel>(sortInfo, modelParameterExpression);
                 if(expression is not null)
                 {
-                    sortExpressions.Add(new SortExpression(expression, sortPart.D));
+                    sortExpressions.Add(new SortExpression(expression, !sortPart.D));
                 }
             }
 

@@ -8,15 +8,6 @@ using System.Text;
 
 namespace ValsaRio.Persistence.Services
 {
-    internal interface IExpressionType
-    {
-        Type Type { get; }
-
-        Expression GetValueExpression(FilterInfo filterInfo);
-        Expression GetFilterExpression(FilterInfo filterInfo);
-        Expression? GetSortExpression<TModel>(SortInfo sortInfo, ParameterExpression modelParameterExpression);
-    }
-
     /// <summary>
     /// Maps a CLR property type to the handler that knows how to parse its values and build its
     /// comparisons.
@@ -52,8 +43,9 @@ namespace ValsaRio.Persistence.Services
                 case TypeCode.Boolean:
                     return new BoolExpressionType();
                 case TypeCode.Int32:
-                case TypeCode.Int64:
                     return new IntExpressionType();
+                case TypeCode.Int64:
+                    return new LongExpressionType();
                 case TypeCode.Double:
                     return new DoubleExpressionType();
                 case TypeCode.DateTime:
@@ -85,6 +77,12 @@ namespace ValsaRio.Persistence.Services
                     else if (propertyType == typeof(bool?))
                     {
                         return new NullableExpressionType<bool>(new BoolExpressionType());
+                    }
+                    // Other nullable structs, such as long? and nullable enums, wrap the handler of
+                    // their underlying type.
+                    else if (Nullable.GetUnderlyingType(propertyType) is Type underlyingType)
+                    {
+                        return (IExpressionType)Activator.CreateInstance(typeof(NullableExpressionType<>).MakeGenericType(underlyingType), this.GetExpressionType(underlyingType, propertyName))!;
                     }
                     // is a list?
                     else if (propertyType.IsGenericType && propertyType.IsAssignableTo(typeof(ICollection)) && propertyType.GenericTypeArguments.Length == 1)

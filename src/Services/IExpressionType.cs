@@ -30,5 +30,5 @@ internal interface IExpressionType {
     /// <typeparam name="TModel">The model type.</typeparam>
     /// <param name="sortInfo">The sort info.</param>
     /// <param name="modelParameterExpression">The model parameter expression.</param>
-    Expression GetSortExpression<TModel>(SortInfo sortInfo, ParameterExpression modelParameterExpression);
+    Expression? GetSortExpression<TModel>(SortInfo sortInfo, ParameterExpression modelParameterExpression);
 }
