@@ -23,6 +23,12 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
     private SemaphoreSlim fileSemaphore = new SemaphoreSlim(1, 1);
 
     /// <summary>
+    /// Held for a whole read-modify-write, so that writers on one provider do not overwrite each
+    /// other.
+    /// </summary>
+    private SemaphoreSlim changeSemaphore = new SemaphoreSlim(1, 1);
+
+    /// <summary>
     /// One file per model type, e.g. BasePath "data" and type Note gives data/NoteCollection.json.
     /// </summary>
     private string CollectionFileName => Path.Combine(BasePath, $"{typeof(T).Name}Collection.json");
@@ -146,6 +152,24 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
         return true;
     }
 
+    /// <summary>
+    /// Reads the collection, applies the change and writes it back only when the change answers
+    /// true, all before the next change starts.
+    /// </summary>
+    private async Task<bool> ChangeCollection(Func<List<T>, bool> change)
+    {
+        await this.changeSemaphore.WaitAsync();
+        try
+        {
+            var collection = await ReadCollection();
+            return change(collection) && await WriteCollection(collection);
+        }
+        finally
+        {
+            this.changeSemaphore.Release();
+        }
+    }
+
     #endregion Private
 
     #region IFileProvider Implementation
@@ -188,8 +212,8 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
     }
 
     /// <summary>
-    /// Write failures are logged but true is still returned; a bad id is logged the same way
-    /// instead of thrown.
+    /// Write failures are logged and false is returned; a bad id is logged the same way instead of
+    /// thrown.
     /// </summary>
     public async Task<bool> StoreFile(string fileId, byte[] data)
     {
@@ -202,6 +226,7 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
         catch (Exception ex)
         {
             logger.LogError(ex, nameof(StoreFile));
+            return false;
         }
         return true;
     }
@@ -266,12 +291,10 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
     }
 
     /// <summary>
-    /// Each write call reads the whole collection and writes it all back; the semaphore is released
-    /// in between, so concurrent writers can overwrite each other.
+    /// Each write call reads the whole collection and writes it all back, as one change.
     /// </summary>
-    public async Task<bool> CreateOrUpdate(T entry)
+    public Task<bool> CreateOrUpdate(T entry) => ChangeCollection(collection =>
     {
-        var collection = await ReadCollection();
         // Ids are compared by ordinal string equality; the entry replaces the match in place,
         // keeping its position.
         var existing = collection.FirstOrDefault(e => e.Id == entry.Id);
@@ -285,13 +308,11 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
             collection.Add(entry);
         }
 
-        return await WriteCollection(collection);
-    }
+        return true;
+    });
 
-    public async Task<bool> CreateOrUpdateMany(IEnumerable<T> entries)
+    public Task<bool> CreateOrUpdateMany(IEnumerable<T> entries) => ChangeCollection(collection =>
     {
-        var collection = await ReadCollection();
-
         // Entries with the same id in one batch end with the last one stored, since earlier ones
         // are already in the list when later ones are matched.
         foreach (var entry in entries)
@@ -308,24 +329,22 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
             }
         }
 
-        return await WriteCollection(collection);
-    }
+        return true;
+    });
 
-    public async Task<bool> Delete(string id)
+    public Task<bool> Delete(string id) => ChangeCollection(collection =>
     {
-        var collection = await ReadCollection();
         var existing = collection.FirstOrDefault(e => e.Id == id);
         if (existing != null)
         {
             collection.Remove(existing);
-            return await WriteCollection(collection);
+            return true;
         }
         return false;
-    }
+    });
 
-    public async Task<bool> DeleteMany(IEnumerable<string> ids)
+    public Task<bool> DeleteMany(IEnumerable<string> ids) => ChangeCollection(collection =>
     {
-        var collection = await ReadCollection();
         bool removed = false;
 
         foreach (var id in ids)
@@ -339,8 +358,8 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
         }
 
         // Nothing is written when no id matched, and false is returned.
-        return removed && await WriteCollection(collection);
-    }
+        return removed;
+    });
 
     public async Task<bool> Delete(T entry)
     {
@@ -364,7 +383,11 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
     public async Task<bool> DeleteAll()
     {
         // Writes an empty list rather than deleting the file, so the file exists afterwards.
-        return await WriteCollection(new List<T>());
+        return await ChangeCollection(collection =>
+        {
+            collection.Clear();
+            return true;
+        });
     }
 
     public async Task<long> CountAll()
