@@ -21,8 +21,7 @@ namespace ValsaRio.Persistence
         public TQuery Apply<TQuery>(TQuery query) where TQuery : IQueryable<T>
         {
             IOrderedQueryable<T>? orderedQuery = null;
-            // SortExpressions must not be null here, or the enumeration throws.
-            foreach (var expression in SortExpressions)
+            foreach (var expression in SortExpressions ?? Enumerable.Empty<SortExpression>())
             {
                 // Binding through dynamic picks the OrderBy/ThenBy overload whose key type matches
                 // the lambda at runtime.

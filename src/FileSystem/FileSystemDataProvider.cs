@@ -59,9 +59,10 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
 
     /// <summary>
     /// A missing file gives an empty list, and a read or parse failure is logged and also gives an
-    /// empty list, so callers cannot tell it from an empty collection.
+    /// empty list, or is thrown again when throwOnFailure is set, so that a change is not written
+    /// over a file that could not be read.
     /// </summary>
-    private async Task<List<T>> ReadCollection()
+    private async Task<List<T>> ReadCollection(bool throwOnFailure = false)
     {
         List<T> collection = new List<T>();
         await this.fileSemaphore.WaitAsync();
@@ -86,6 +87,10 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
         catch (Exception ex)
         {
             logger.LogError(ex, nameof(ReadCollection));
+            if (throwOnFailure)
+            {
+                throw;
+            }
         }
         finally
         {
@@ -154,14 +159,22 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
 
     /// <summary>
     /// Reads the collection, applies the change and writes it back only when the change answers
-    /// true, all before the next change starts.
+    /// true, all before the next change starts; when the read fails it answers false.
     /// </summary>
     private async Task<bool> ChangeCollection(Func<List<T>, bool> change)
     {
         await this.changeSemaphore.WaitAsync();
         try
         {
-            var collection = await ReadCollection();
+            List<T> collection;
+            try
+            {
+                collection = await ReadCollection(throwOnFailure: true);
+            }
+            catch
+            {
+                return false;
+            }
             return change(collection) && await WriteCollection(collection);
         }
         finally
@@ -382,12 +395,17 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
 
     public async Task<bool> DeleteAll()
     {
-        // Writes an empty list rather than deleting the file, so the file exists afterwards.
-        return await ChangeCollection(collection =>
+        // Writes an empty list rather than deleting the file, so the file exists afterwards; it
+        // reads nothing, so it also clears a file that cannot be read.
+        await this.changeSemaphore.WaitAsync();
+        try
         {
-            collection.Clear();
-            return true;
-        });
+            return await WriteCollection(new List<T>());
+        }
+        finally
+        {
+            this.changeSemaphore.Release();
+        }
     }
 
     public async Task<long> CountAll()

@@ -22,6 +22,14 @@ public class FileSystemDataProviderTests
         Assert.True(await store.CreateOrUpdateMany(new[] { twice, notes[2] }));
 
         Assert.Equal("apple crumble,banana split,cherry tart", Titles((await store.GetAll()).Data));
+
+        // A collection file that cannot be read is not written over, and DeleteAll still clears it.
+        var path = Path.Combine(store.BasePath, "NoteCollection.json");
+        await File.WriteAllTextAsync(path, "[{ broken");
+        Assert.False(await store.CreateOrUpdate(new Note { Title = "lost" }));
+        Assert.Equal("[{ broken", await File.ReadAllTextAsync(path));
+        Assert.True(await store.DeleteAll());
+        Assert.Equal(0, await store.CountAll());
     }
 
     [Fact]
