@@ -254,7 +254,7 @@ public class MemoryCachedPersistenceProvider<T, TProvider> : IPersistenceProvide
     /// Counts all entries.
     /// </summary>
     /// <returns>The total amount of entries.</returns>
-    public Task<long> CountAll() => Task.FromResult((long)this.Entries.LongCount());
+    public Task<long> CountAll() => Task.FromResult(this.Entries.LongCount());
 
     /// <summary>
     /// Finds an entry by identifier.

@@ -460,10 +460,8 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
         var collection = await ReadCollection();
 
         // OK, so a projection is necessary on a subset array of the document, TResult
-        var filter = collection
+        return collection
             .FirstOrDefault(x => projection.Compile().Invoke(x).Any(predicate.Compile()));
-        
-        return filter;
     }
 
     public async Task<TResult?> Find<TResult>(Expression<Func<T, TResult>> projection, Expression<Func<TResult, bool>> predicate)

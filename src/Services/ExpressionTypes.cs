@@ -118,7 +118,6 @@ namespace ValsaRio.Persistence.Services
         public Expression GetFilterExpression(FilterInfo filterInfo)
         {
             var constantExpression = GetValueExpression(filterInfo);
-            var nullConstant = Expression.Constant(null);
             // Contains is looked up on ICollection<T> closed over the element type, so the call
             // binds for any collection implementing it.
             var containsMethod = typeof(ICollection<>)
