@@ -125,21 +125,21 @@ namespace ValsaRio.Persistence.Services
         {
             var result = PrepareFromPropertyPath(propertyPath, modelProperties, parameterExpression);
 
-            return result is null ? null : new SortInfo(result.Value.Item1, result.Value.Item2);           
+            return result is null ? null : new SortInfo(result.Value.AccessExpression, result.Value.Property);           
         }
 
         private FilterInfo? GetFilterInfoFromPropertyPath(string propertyPath, IEnumerable<PropertyInfo> modelProperties, ParameterExpression parameterExpression)
         {
             var result = PrepareFromPropertyPath(propertyPath, modelProperties, parameterExpression);
 
-            return result is null ? null : new FilterInfo(result.Value.Item1, result.Value.Item2);            
+            return result is null ? null : new FilterInfo(result.Value.AccessExpression, result.Value.Property);            
         }
 
         /// <summary>
         /// Walks a dotted path such as "Address.City" one segment at a time, matching names without
         /// regard to case. It returns null as soon as a segment does not exist.
         /// </summary>
-        private (Expression, PropertyInfo)? PrepareFromPropertyPath(string propertyPath, IEnumerable<PropertyInfo> modelProperties, ParameterExpression parameterExpression)
+        private (Expression AccessExpression, PropertyInfo Property)? PrepareFromPropertyPath(string propertyPath, IEnumerable<PropertyInfo> modelProperties, ParameterExpression parameterExpression)
         {
             Expression expression = parameterExpression;
             int firstDotPosition;
