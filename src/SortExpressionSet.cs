@@ -4,7 +4,6 @@ namespace ValsaRio.Persistence
 {
     using System.Linq;
     using System.Linq.Expressions;
-    using System.Collections.Generic;
 
     /// <summary>
     /// Ordered list of sort keys; the first key orders the query and later keys break ties.

@@ -510,8 +510,8 @@ public class FileSystemDataProvider<T> : IPersistenceProvider<T>, IBasicPersiste
     public async Task<PaginatedData<TResult>> FindByExpression<TResult>(Expression<Func<T, TResult>> projection, Expression<Func<TResult, bool>> predicate, PaginationOptions<TResult>? options = null)
     {
         var collection = await ReadCollection();
-        // Select then Where filters the projected values; the overload at 579 filters entries
-        // before projecting.
+        // Select then Where filters the projected values; the overload that takes the predicate
+        // first filters entries before projecting.
         var filter = collection.AsQueryable().Select(projection).Where(predicate);
         return PaginatedData<TResult>.FromQuery(filter, options);
     }
